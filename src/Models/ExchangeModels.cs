@@ -394,10 +394,9 @@ namespace ExchangeArchReporter.Models
                     // before reformatting.
                     string rawJson = Encoding.UTF8.GetString(ms.ToArray());
                     string prettyJson = FormatJson(rawJson);
-                    // File.WriteAllText with Encoding.UTF8 writes a byte-order mark. Reading the
-                    // file back with ReadAllBytes therefore hands those BOM bytes to the
-                    // serializer along with the JSON.
-                    File.WriteAllText(filePath, prettyJson, Encoding.UTF8);
+                    // UTF-8 without a byte-order mark: LoadFromJson hands the file's bytes
+                    // straight to the serializer, which rejects a leading BOM.
+                    File.WriteAllText(filePath, prettyJson, new UTF8Encoding(false));
                 }
             }
             catch (Exception ex)
