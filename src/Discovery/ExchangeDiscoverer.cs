@@ -289,15 +289,11 @@ namespace ExchangeArchReporter.Discovery
         private void DiscoverVirtualDirectories(ArchitectureEnvironment env, string remoteServer)
         {
             Console.WriteLine("    [*] Querying Client Access Virtual Directories (OWA, ECP, EWS, ActiveSync, MAPI, OAB)...");
-            // Three ConvertTo-Csv outputs are concatenated, each with its own header line.
-            // ParseCsv takes only the first header, so later header lines are read as data rows
-            // whose values equal the column names.
-            string script = BuildPowerShellHeader(remoteServer) + 
-                            "Get-OwaVirtualDirectory | Select-Object Server, @{N='Type';E={'OWA'}}, InternalUrl, ExternalUrl | ConvertTo-Csv -NoTypeInformation;\n" +
-                            "                  Get-EcpVirtualDirectory | Select-Object Server, @{N='Type';E={'ECP'}}, InternalUrl, ExternalUrl | ConvertTo-Csv -NoTypeInformation;\n" +
-                            "                  Get-WebServicesVirtualDirectory | Select-Object Server, @{N='Type';E={'EWS'}}, InternalUrl, ExternalUrl | ConvertTo-Csv -NoTypeInformation;";
-            string res = ExecutePowerShell(script);
-            var list = ParseCsv(res);
+            // Each cmdlet's CSV output carries its own header line, so each is parsed on its own.
+            var list = QueryEach(remoteServer,
+                            "Get-OwaVirtualDirectory | Select-Object Server, @{N='Type';E={'OWA'}}, InternalUrl, ExternalUrl | ConvertTo-Csv -NoTypeInformation;",
+                            "Get-EcpVirtualDirectory | Select-Object Server, @{N='Type';E={'ECP'}}, InternalUrl, ExternalUrl | ConvertTo-Csv -NoTypeInformation;",
+                            "Get-WebServicesVirtualDirectory | Select-Object Server, @{N='Type';E={'EWS'}}, InternalUrl, ExternalUrl | ConvertTo-Csv -NoTypeInformation;");
             if (list.Count > 0)
             {
                 // This method and the connector, domain and rule methods append without clearing,
@@ -363,14 +359,11 @@ namespace ExchangeArchReporter.Discovery
         private void DiscoverConnectors(ArchitectureEnvironment env, string remoteServer)
         {
             Console.WriteLine("    [*] Querying Transport Send and Receive Connectors...");
-            // Send and receive connector output are concatenated. Rows are told apart by whether a
-            // Server key exists, which depends on the single header ParseCsv keeps from the first
-            // block.
-            string script = BuildPowerShellHeader(remoteServer) + 
-                            "Get-SendConnector | Select-Object Name, MaxMessageSize, Enabled | ConvertTo-Csv -NoTypeInformation;\n" +
-                            "                  Get-ReceiveConnector | Select-Object Server, Name, MaxMessageSize, Enabled | ConvertTo-Csv -NoTypeInformation;";
-            string res = ExecutePowerShell(script);
-            var list = ParseCsv(res);
+            // Rows are told apart by whether a Server key exists: only the receive connector
+            // query selects it, and each query's rows are keyed by that query's own header.
+            var list = QueryEach(remoteServer,
+                            "Get-SendConnector | Select-Object Name, MaxMessageSize, Enabled | ConvertTo-Csv -NoTypeInformation;",
+                            "Get-ReceiveConnector | Select-Object Server, Name, MaxMessageSize, Enabled | ConvertTo-Csv -NoTypeInformation;");
             if (list.Count > 0)
             {
                 foreach (var row in list)
@@ -409,11 +402,9 @@ namespace ExchangeArchReporter.Discovery
         private void DiscoverAcceptedDomainsAndPolicies(ArchitectureEnvironment env, string remoteServer)
         {
             Console.WriteLine("    [*] Querying Accepted Domains and Email Address Policies...");
-            string script = BuildPowerShellHeader(remoteServer) + 
-                            "Get-AcceptedDomain | Select-Object DomainName, DomainType, Default | ConvertTo-Csv -NoTypeInformation;\n" +
-                            "                  Get-EmailAddressPolicy | Select-Object Name, Priority, Enabled | ConvertTo-Csv -NoTypeInformation;";
-            string res = ExecutePowerShell(script);
-            var list = ParseCsv(res);
+            var list = QueryEach(remoteServer,
+                            "Get-AcceptedDomain | Select-Object DomainName, DomainType, Default | ConvertTo-Csv -NoTypeInformation;",
+                            "Get-EmailAddressPolicy | Select-Object Name, Priority, Enabled | ConvertTo-Csv -NoTypeInformation;");
             if (list.Count > 0)
             {
                 foreach (var row in list)
@@ -499,6 +490,22 @@ namespace ExchangeArchReporter.Discovery
         // =====================================================================
         // CSV Parsing and Version Resolver Helpers
         // =====================================================================
+
+        /// <summary>
+        /// Runs each statement in a process of its own and parses its output on its own. Several
+        /// ConvertTo-Csv blocks in one output cannot be told apart, as each header line reads
+        /// like a data row under the header before it.
+        /// </summary>
+        private List<Dictionary<string, string>> QueryEach(string remoteServer, params string[] statements)
+        {
+            var rows = new List<Dictionary<string, string>>();
+            foreach (string statement in statements)
+            {
+                rows.AddRange(ParseCsv(ExecutePowerShell(BuildPowerShellHeader(remoteServer) + statement)));
+            }
+            return rows;
+        }
+
         private static List<Dictionary<string, string>> ParseCsv(string csv)
         {
             var results = new List<Dictionary<string, string>>();
