@@ -946,7 +946,10 @@ namespace ExchangeArchReporter.UI
                 Padding = new Padding(12)
             };
 
-            Panel headerPanel = new Panel { Dock = DockStyle.Top, Height = 45, Padding = new Padding(4) };
+            // A right-anchored child keeps the distance to the right edge that it has when it is
+            // added, so the panel starts at about its docked width; at the default 200 pixels the
+            // Re-run button would sit far past the right edge.
+            Panel headerPanel = new Panel { Dock = DockStyle.Top, Width = 1090, Height = 45, Padding = new Padding(4) };
             // This starting summary is overwritten by LoadAuditIntoUi during construction.
             _auditSummaryLabel = new Label 
             { 
@@ -1056,6 +1059,9 @@ namespace ExchangeArchReporter.UI
             {
                 Text = "Microsoft Word (.docx) Architecture Document Output",
                 Dock = DockStyle.Top,
+                // Starts at about its docked width for the same reason as the audit header panel:
+                // the right-anchored path box and Browse button keep their distance from it.
+                Width = 1090,
                 Height = 160,
                 Font = new Font("Segoe UI", 9.5F, FontStyle.Bold),
                 Padding = new Padding(16, 12, 16, 12)

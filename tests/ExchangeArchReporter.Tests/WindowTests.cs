@@ -91,6 +91,16 @@ namespace ExchangeArchReporter.Tests
             Assert.Equal(new[] { "CRITICAL", "BESTPRACTICE" }, Column("_gridAudit", 0));
         }
 
+        [Fact]
+        public void RightAnchoredButtonsStayInsideTheirPanels()
+        {
+            foreach (string button in new[] { "_btnRerunAudit", "_btnBrowseDocx" })
+            {
+                Control control = Get<Button>(button);
+                Assert.InRange(control.Right, control.Width, control.Parent.ClientSize.Width);
+            }
+        }
+
         private T Get<T>(string field)
         {
             return (T)typeof(MainForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_form);
