@@ -247,11 +247,11 @@ namespace ExchangeArchReporter.Document
 
         private void Row(object[] cells, bool header)
         {
+            string shading = header ? "<w:tcPr><w:shd w:val=\"clear\" w:color=\"auto\" w:fill=\"DCE6F2\"/></w:tcPr>" : "";
+            string bold = header ? "<w:rPr><w:b/></w:rPr>" : "";
             _body.Append("<w:tr>");
             foreach (object cell in cells)
             {
-                string shading = header ? "<w:tcPr><w:shd w:val=\"clear\" w:color=\"auto\" w:fill=\"DCE6F2\"/></w:tcPr>" : "";
-                string bold = header ? "<w:rPr><w:b/></w:rPr>" : "";
                 _body.Append($"<w:tc>{shading}<w:p><w:r>{bold}<w:t xml:space=\"preserve\">{SecurityElement.Escape(Convert.ToString(cell) ?? "")}</w:t></w:r></w:p></w:tc>");
             }
             _body.Append("</w:tr>");

@@ -16,16 +16,16 @@ namespace ExchangeArchReporter.Tests
     {
         private readonly MainForm _form = new MainForm();
 
-        public WindowTests()
+        static WindowTests()
         {
             // run.sh builds the stand-in shell; the window's discovery finds it on PATH like the
             // program started by run.sh does.
             ProgramRunner.Run(null, "--help");
-            string path = Environment.GetEnvironmentVariable("PATH");
-            if (!path.Contains(ProgramRunner.StandInShellFolder))
-            {
-                Environment.SetEnvironmentVariable("PATH", ProgramRunner.StandInShellFolder + ":" + path);
-            }
+            Environment.SetEnvironmentVariable("PATH", ProgramRunner.StandInShellFolder + ":" + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        public WindowTests()
+        {
             _form.Show();
         }
 
