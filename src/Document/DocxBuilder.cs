@@ -99,7 +99,7 @@ namespace ExchangeArchReporter.Document
                 env.Servers.Select(s => new object[] { s.ServerName, s.Fqdn, s.Site, s.Roles, s.Edition, s.Version, s.CumulativeUpdate, s.SecurityUpdateBuild, s.OperatingSystem, s.CpuCores, s.RamGb, s.MaintenanceStatus }));
             foreach (ExchangeServerInfo s in env.Servers)
             {
-                Heading($"5.{env.Servers.IndexOf(s) + 1} {s.ServerName} Storage & Network ({s.InstallPath})", 2);
+                Heading($"5.{env.Servers.IndexOf(s) + 1} {s.ServerName} Storage & Network{(string.IsNullOrEmpty(s.InstallPath) ? "" : $" ({s.InstallPath})")}", 2);
                 Table(new[] { "Drive", "Label", "Total (GB)", "Free (GB)", "Purpose" },
                     s.Disks.Select(d => new object[] { d.DriveLetter, d.Label, d.TotalGb, d.FreeGb, d.Purpose }));
                 Table(new[] { "Adapter", "IP Address", "Subnet Mask", "Gateway", "Role" },

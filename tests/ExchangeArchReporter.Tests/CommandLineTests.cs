@@ -107,6 +107,7 @@ namespace ExchangeArchReporter.Tests
             Assert.Contains("FAB-MDB-B", text);
             Assert.Contains("Server 'FABEX02' Runs End-of-Life Exchange 2013", text);
             Assert.Contains("Self-Signed Certificate Assigned to IIS", text);
+            Assert.Contains("5.2 FABEX02 Storage & Network | ", text);
         }
 
         /// <summary>
