@@ -107,9 +107,9 @@ namespace ExchangeArchReporter.Analysis
             // 3. Certificate checks
             foreach (var cert in env.Certificates)
             {
-                // The bands are 1-30 days Critical and 31-60 Medium. Zero or negative (already
-                // expired) and anything over 60 produce no expiry finding.
-                if (cert.DaysUntilExpiry <= 30 && cert.DaysUntilExpiry > 0)
+                // The bands are 30 days or fewer Critical, already expired ones included, and
+                // 31-60 Medium. Anything over 60 produces no expiry finding.
+                if (cert.DaysUntilExpiry <= 30)
                 {
                     findings.Add(new ArchitectureAuditFinding
                     {

@@ -69,6 +69,12 @@ namespace ExchangeArchReporter.Discovery
                     ResolvedDc = probe.ResolvedDc ?? explicitDc,
                     Success = true
                 };
+                // The fallback reads the whole topology again, so whatever the failed pass added
+                // is dropped first rather than listed and counted twice.
+                env.ActiveDirectory.Sites.Clear();
+                env.ActiveDirectory.Domains.Clear();
+                env.ActiveDirectory.DomainControllers.Clear();
+                result.SitesFound = result.DomainsFound = result.ServersFound = 0;
                 ExecuteDiscovery(env, ldapProbe, log, result);
             }
             else
@@ -292,10 +298,11 @@ namespace ExchangeArchReporter.Discovery
                 EnumerateSitesFromLdap(env, dc, configNc, log, result);
                 // Enumerate DCs
                 EnumerateDcsFromLdap(env, dc, configNc, log, result);
+                // Get forest functional level from configuration partition; each domain below
+                // takes it as its domain mode.
+                TryReadForestLevel(env, dc, configNc, log);
                 // Enumerate domain partitions
                 EnumerateDomainsFromLdap(env, dc, configNc, defaultNc, log, result);
-                // Get forest functional level from configuration partition
-                TryReadForestLevel(env, dc, configNc, log);
             }
             return true;
         }
@@ -368,7 +375,10 @@ namespace ExchangeArchReporter.Discovery
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                log($"    [!] Subnet enumeration warning for site {siteName}: {ex.Message}", AdLogLevel.Warning);
+            }
         }
 
         private void EnumerateDcsFromLdap(ArchitectureEnvironment env, string dc, string configNc,

@@ -380,7 +380,7 @@ namespace ExchangeArchReporter.Discovery
                                 Bindings = new List<string> { "0.0.0.0:25" },
                                 AuthMechanisms = "TLS, Integrated",
                                 PermissionGroups = "AnonymousUsers, ExchangeServers",
-                                Enabled = true
+                                Enabled = !row.ContainsKey("Enabled") || row["Enabled"].Equals("True", StringComparison.OrdinalIgnoreCase)
                             });
                         }
                         else
@@ -391,7 +391,7 @@ namespace ExchangeArchReporter.Discovery
                                 Name = row["Name"],
                                 AddressSpaces = new List<string> { "*" },
                                 RequireTls = true,
-                                Enabled = true
+                                Enabled = !row.ContainsKey("Enabled") || row["Enabled"].Equals("True", StringComparison.OrdinalIgnoreCase)
                             });
                         }
                     }

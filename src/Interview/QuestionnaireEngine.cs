@@ -24,6 +24,9 @@ namespace ExchangeArchReporter.Interview
             Console.WriteLine("cmdlets alone. Press [Enter] to accept the recommended default or input custom values.");
             Console.WriteLine();
 
+            // A JSON load can leave Questionnaire null; the built-in defaults then stand in for it.
+            env.Questionnaire = env.Questionnaire ?? new AdminQuestionnaireAnswers();
+
             if (nonInteractive)
             {
                 Console.ForegroundColor = ConsoleColor.Yellow;
@@ -32,8 +35,7 @@ namespace ExchangeArchReporter.Interview
                 return;
             }
 
-            // This is an alias, not a copy. Each assignment below writes straight into env. A null
-            // Questionnaire, which a JSON load can leave behind, makes the first assignment throw.
+            // This is an alias, not a copy. Each assignment below writes straight into env.
             AdminQuestionnaireAnswers ans = env.Questionnaire;
 
             PrintSectionHeader("1. DOCUMENT IDENTITY & ORGANIZATION SCOPE");

@@ -994,6 +994,8 @@ namespace ExchangeArchReporter.UI
             // Colors only the severity column. It compares against upper-case text, which matches
             // what LoadAuditIntoUi writes after calling ToUpper. Any value other than CRITICAL,
             // HIGH or MEDIUM is shown in green.
+            // One bold font serves every formatting event, so repainting makes no new handles.
+            Font boldFont = new Font(_gridAudit.Font, FontStyle.Bold);
             _gridAudit.CellFormatting += (s, e) => 
             {
                 if (e.ColumnIndex == 0 && e.Value != null)
@@ -1002,12 +1004,12 @@ namespace ExchangeArchReporter.UI
                     if (sev == "CRITICAL")
                     {
                         e.CellStyle.ForeColor = Color.Red;
-                        e.CellStyle.Font = new Font(_gridAudit.Font, FontStyle.Bold);
+                        e.CellStyle.Font = boldFont;
                     }
                     else if (sev == "HIGH")
                     {
                         e.CellStyle.ForeColor = Color.OrangeRed;
-                        e.CellStyle.Font = new Font(_gridAudit.Font, FontStyle.Bold);
+                        e.CellStyle.Font = boldFont;
                     }
                     else if (sev == "MEDIUM")
                     {
@@ -1253,8 +1255,18 @@ namespace ExchangeArchReporter.UI
             _txtGenerationLog.AppendText("    - Embedding Automated Architectural Health Check & Findings...\n");
 
             // The document is built on a worker thread so the form stays responsive. The UI thread
-            // waits and does not change _env while the build runs.
-            await System.Threading.Tasks.Task.Run(() => _docxBuilder.GenerateDocument(_env, targetPath));
+            // waits and does not change _env while the build runs. A file that cannot be written
+            // is reported in the log and the button is given back.
+            try
+            {
+                await System.Threading.Tasks.Task.Run(() => _docxBuilder.GenerateDocument(_env, targetPath));
+            }
+            catch (Exception ex)
+            {
+                _txtGenerationLog.AppendText("[!] Document generation failed: " + ex.Message + "\n");
+                _btnGenerateDocx.Enabled = true;
+                return;
+            }
 
             // The file is read back from disk, so the size reported is that of the file actually
             // written. For example, 51,200 bytes is shown as 50.0 KB.

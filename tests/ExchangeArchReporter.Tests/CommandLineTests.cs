@@ -65,6 +65,13 @@ namespace ExchangeArchReporter.Tests
             string text = ProgramRunner.DocumentText(docx);
             Assert.Contains("NORTHWIND.TEST", text);
             Assert.Contains("NWEX03", text);
+
+            // A file whose answers are null gets the built-in defaults, asked or not.
+            File.WriteAllText(json, Regex.Replace(saved, @"""Questionnaire"": \{[^}]*\}", @"""Questionnaire"": null"));
+            Assert.Contains("Administrator Architecture Interview completed", ProgramRunner.Run(null, "--import-json", json, "-o", docx));
+            Assert.Contains("Exchange Infrastructure Engineering Team", ProgramRunner.DocumentText(docx));
+            ProgramRunner.Run(null, "--import-json", json, "-y", "-o", docx);
+            Assert.Contains("Exchange Infrastructure Engineering Team", ProgramRunner.DocumentText(docx));
         }
 
         [Fact]
@@ -125,8 +132,8 @@ namespace ExchangeArchReporter.Tests
             Assert.Equal(new[] { "FABEX01/OWA", "FABEX02/OWA", "FABEX01/ECP", "FABEX01/EWS", "FABEX02/EWS" },
                 env.VirtualDirectories.Select(v => v.ServerName + "/" + v.ServiceType));
             Assert.Equal(new[] { "Fabrikam Internet Outbound" }, env.SendConnectors.Select(c => c.Name));
-            Assert.Equal(new[] { "FABEX01/Default Frontend FABEX01", "FABEX02/Client Proxy FABEX02" },
-                env.ReceiveConnectors.Select(c => c.ServerName + "/" + c.Name));
+            Assert.Equal(new[] { "FABEX01/Default Frontend FABEX01/True", "FABEX02/Client Proxy FABEX02/False" },
+                env.ReceiveConnectors.Select(c => c.ServerName + "/" + c.Name + "/" + c.Enabled));
             Assert.Equal(new[] { "fabrikam.example", "fabrikam-partner.example" }, env.AcceptedDomains.Select(d => d.DomainName));
             Assert.Equal(new[] { "Fabrikam Staff Policy", "Default Policy" }, env.EmailAddressPolicies.Select(p => p.Name));
         }

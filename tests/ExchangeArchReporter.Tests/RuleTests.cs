@@ -55,7 +55,7 @@ namespace ExchangeArchReporter.Tests
 
             new ArchitectureAuditor().Audit(env);
 
-            Assert.Equal(new[] { "Critical T10.5", "Medium T45.5", "High SELF", "BestPractice All Exchange CAS / IIS Virtual Directories" },
+            Assert.Equal(new[] { "Critical T10.5", "Medium T45.5", "Critical T-3.5", "High SELF", "BestPractice All Exchange CAS / IIS Virtual Directories" },
                 env.AuditFindings.Select(f => f.Severity + " " + f.AffectedComponent));
             Assert.Equal("SSL/TLS Certificate Expiring in 10 Days", env.AuditFindings[0].Title);
         }

@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using ExchangeArchReporter.UI;
 using Xunit;
@@ -89,6 +91,29 @@ namespace ExchangeArchReporter.Tests
 
             Assert.Equal("Automated Health Check Findings: 1 Critical, 0 High, 0 Medium, 1 Best Practice", Get<Label>("_auditSummaryLabel").Text);
             Assert.Equal(new[] { "CRITICAL", "BESTPRACTICE" }, Column("_gridAudit", 0));
+        }
+
+        /// <summary>
+        /// A document that cannot be written (here its folder is a file) is reported in the
+        /// generation log and gives the button back; only success ends in a message box.
+        /// </summary>
+        [Fact]
+        public void GenerationThatCannotWriteReportsInTheLog()
+        {
+            string notAFolder = ProgramRunner.TempFile("not-a-folder");
+            File.WriteAllText(notAFolder, "");
+            Get<TextBox>("_txtDocxPath").Text = Path.Combine(notAFolder, "spec.docx");
+
+            var generation = (Task)typeof(MainForm).GetMethod("GenerateWordDocAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_form, null);
+            while (!generation.IsCompleted)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+
+            Assert.Equal(TaskStatus.RanToCompletion, generation.Status);
+            Assert.Contains("[!] Document generation failed: ", Get<RichTextBox>("_txtGenerationLog").Text);
+            Assert.True(Get<Button>("_btnGenerateDocx").Enabled);
         }
 
         [Fact]
