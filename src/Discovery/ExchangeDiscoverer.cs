@@ -370,6 +370,8 @@ namespace ExchangeArchReporter.Discovery
                 {
                     if (row.ContainsKey("Name"))
                     {
+                        // Both queries select Enabled; a row without it counts as enabled.
+                        bool enabled = !row.ContainsKey("Enabled") || row["Enabled"].Equals("True", StringComparison.OrdinalIgnoreCase);
                         if (row.ContainsKey("Server"))
                         {
                             // Receive Connector
@@ -380,7 +382,7 @@ namespace ExchangeArchReporter.Discovery
                                 Bindings = new List<string> { "0.0.0.0:25" },
                                 AuthMechanisms = "TLS, Integrated",
                                 PermissionGroups = "AnonymousUsers, ExchangeServers",
-                                Enabled = !row.ContainsKey("Enabled") || row["Enabled"].Equals("True", StringComparison.OrdinalIgnoreCase)
+                                Enabled = enabled
                             });
                         }
                         else
@@ -391,7 +393,7 @@ namespace ExchangeArchReporter.Discovery
                                 Name = row["Name"],
                                 AddressSpaces = new List<string> { "*" },
                                 RequireTls = true,
-                                Enabled = !row.ContainsKey("Enabled") || row["Enabled"].Equals("True", StringComparison.OrdinalIgnoreCase)
+                                Enabled = enabled
                             });
                         }
                     }

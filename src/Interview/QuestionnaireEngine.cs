@@ -24,9 +24,6 @@ namespace ExchangeArchReporter.Interview
             Console.WriteLine("cmdlets alone. Press [Enter] to accept the recommended default or input custom values.");
             Console.WriteLine();
 
-            // A JSON load can leave Questionnaire null; the built-in defaults then stand in for it.
-            env.Questionnaire = env.Questionnaire ?? new AdminQuestionnaireAnswers();
-
             if (nonInteractive)
             {
                 Console.ForegroundColor = ConsoleColor.Yellow;

@@ -424,7 +424,13 @@ namespace ExchangeArchReporter.Models
                 {
                     // Any property that is absent from the file is left at the CLR default,
                     // usually null, not at the initializer shown in the model.
-                    return serializer.ReadObject(ms) as ArchitectureEnvironment;
+                    var env = serializer.ReadObject(ms) as ArchitectureEnvironment;
+                    // A file can hold null answers; the built-in defaults then stand in for them.
+                    if (env != null && env.Questionnaire == null)
+                    {
+                        env.Questionnaire = new AdminQuestionnaireAnswers();
+                    }
+                    return env;
                 }
             }
             catch (Exception ex)

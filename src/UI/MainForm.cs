@@ -1196,8 +1196,6 @@ namespace ExchangeArchReporter.UI
                         if (importedEnv != null)
                         {
                             _env = importedEnv;
-                            // A file can hold null answers; the built-in defaults then stand in.
-                            _env.Questionnaire = _env.Questionnaire ?? new AdminQuestionnaireAnswers();
                             // The audit is re-run after the import, so the findings match the
                             // loaded data rather than whatever findings were stored in the file.
                             _auditor.Audit(_env);
