@@ -282,16 +282,16 @@ namespace ExchangeArchReporter.Discovery
 
                 // Forest and root domain are both derived from rootDomainNamingContext. An empty
                 // or missing value gives "".
-                string rootDomNc2 = NcToDnsName(rootDomNc);
-                string defaultDomNc = NcToDnsName(defaultNc);
+                string rootDomainDns = NcToDnsName(rootDomNc);
+                string defaultDomainDns = NcToDnsName(defaultNc);
                 string dnsHostName = rootDse.Properties["dnsHostName"].Value as string;
 
-                env.ActiveDirectory.ForestName = rootDomNc2;
-                env.ActiveDirectory.RootDomain = rootDomNc2;
+                env.ActiveDirectory.ForestName = rootDomainDns;
+                env.ActiveDirectory.RootDomain = rootDomainDns;
                 env.ActiveDirectory.ConfigurationNamingContext = configNc;
 
-                log($"    [+] Forest: {rootDomNc2}", AdLogLevel.Success);
-                log($"    [+] Default Domain: {defaultDomNc}", AdLogLevel.Success);
+                log($"    [+] Forest: {rootDomainDns}", AdLogLevel.Success);
+                log($"    [+] Default Domain: {defaultDomainDns}", AdLogLevel.Success);
                 log($"    [+] Responding DC: {dnsHostName}", AdLogLevel.Success);
 
                 // Enumerate sites

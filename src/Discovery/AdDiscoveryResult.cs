@@ -1,5 +1,3 @@
-using ExchangeArchReporter.Discovery;
-
 namespace ExchangeArchReporter.Discovery
 {
     /// <summary>

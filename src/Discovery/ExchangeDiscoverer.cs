@@ -33,12 +33,12 @@ namespace ExchangeArchReporter.Discovery
             try
             {
                 // Test connection to Exchange PowerShell
-                string cmdRes = BuildPowerShellHeader(remoteServer) +
+                string probeScript = BuildPowerShellHeader(remoteServer) +
                                 "Get-ExchangeServer | Select-Object Name, Fqdn, AdminDisplayVersion | ConvertTo-Csv -NoTypeInformation";
                 
                 // Probe query: its output is used only to decide whether the full discovery runs,
                 // not to populate servers.
-                string res = ExecutePowerShell(cmdRes);
+                string res = ExecutePowerShell(probeScript);
                 if (!string.IsNullOrEmpty(res) && res.Contains("Name"))
                 {
                     Console.ForegroundColor = ConsoleColor.Green;

@@ -408,7 +408,7 @@ namespace ExchangeArchReporter.UI
         /// </summary>
         private Label CreateKpiBox(string title, string mainVal, string subVal, Color accent)
         {
-            Label lbl = new Label
+            return new Label
             {
                 Text = title + "\n" + mainVal + "\n" + subVal,
                 Dock = DockStyle.Fill,
@@ -419,7 +419,6 @@ namespace ExchangeArchReporter.UI
                 BorderStyle = BorderStyle.FixedSingle,
                 Margin = new Padding(3)
             };
-            return lbl;
         }
 
         /// <summary>
@@ -450,7 +449,7 @@ namespace ExchangeArchReporter.UI
             {
                 ActiveDirectoryDiscoverer tester = new ActiveDirectoryDiscoverer();
                 // Minimal env stub to pass to the discovery API
-                Models.ArchitectureEnvironment stubEnv = new Models.ArchitectureEnvironment();
+                ArchitectureEnvironment stubEnv = new ArchitectureEnvironment();
                 AdDiscoveryResult result = tester.Discover(stubEnv, dcFqdn, username, password, domain, (msg, lvl) =>
                 {
                     Color c = lvl == AdLogLevel.Error ? Color.Tomato :
