@@ -105,11 +105,7 @@ namespace ExchangeArchReporter.Tests
             Get<TextBox>("_txtDocxPath").Text = Path.Combine(notAFolder, "spec.docx");
 
             var generation = (Task)typeof(MainForm).GetMethod("GenerateWordDocAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_form, null);
-            while (!generation.IsCompleted)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
+            PumpUntil(() => generation.IsCompleted, "generation");
 
             Assert.Equal(TaskStatus.RanToCompletion, generation.Status);
             Assert.Contains("[!] Document generation failed: ", Get<RichTextBox>("_txtGenerationLog").Text);
@@ -142,6 +138,11 @@ namespace ExchangeArchReporter.Tests
         private void Click(string button, Func<bool> done)
         {
             Get<Button>(button).PerformClick();
+            PumpUntil(done, button);
+        }
+
+        private static void PumpUntil(Func<bool> done, string what)
+        {
             DateTime deadline = DateTime.UtcNow.AddSeconds(90);
             do
             {
@@ -149,7 +150,7 @@ namespace ExchangeArchReporter.Tests
                 Thread.Sleep(20);
             }
             while (!done() && DateTime.UtcNow < deadline);
-            Assert.True(done(), button + " did not finish");
+            Assert.True(done(), what + " did not finish");
         }
     }
 }
